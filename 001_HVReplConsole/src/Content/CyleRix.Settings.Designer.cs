@@ -1,0 +1,11 @@
+using IQSv2;
+using System.CodeDom.Compiler;
+using System.Windows;
+using System.Windows.Controls;
+
+namespace HVReplConsole.Content
+{
+    class SettingsViewModel
+    {
+    }
+}
