@@ -8,7 +8,7 @@ namespace SelviTo
 {
     class Encryption
     {
-        private static byte[] entropy = Encoding.Unicode.GetBytes("ENTROPY-PLACEHOLDER");
+        private static byte[] entropy = Encoding.Unicode.GetBytes("ENTROPY_PLACEHOLDER");
 
         public static string EncryptString(SecureString input)
         {

@@ -874,7 +874,7 @@ namespace SelviTo
         private void InitializeComponent()
         {
             components = new System.ComponentModel.Container();
-            this.ServiceName = "Service1";
+            this.ServiceName = "IQ Spiral HV Replication Monitor";
         }
     }
 }
