@@ -1,6 +1,7 @@
 using FirstFloor.ModernUI.Presentation;
 using FirstFloor.ModernUI.Windows;
 using FirstFloor.ModernUI.Windows.Controls;
+using System;
 using System.ServiceProcess;
 using System.Windows;
 using System.Windows.Media.Animation;
@@ -18,6 +19,13 @@ namespace HVReplConsole
         public string test = "hi";
         public MainWindow()
         {
+            Title = "HV Replication Monitor Console";
+            LinkGroup pages = new LinkGroup { DisplayName = "HV Replication Monitor" };
+            pages.Links.Add(new Link { DisplayName = "about", Source = new Uri("/Page1.xaml", UriKind.Relative) });
+            pages.Links.Add(new Link { DisplayName = "settings", Source = new Uri("/Page2.xaml", UriKind.Relative) });
+            pages.Links.Add(new Link { DisplayName = "license", Source = new Uri("/Page4.xaml", UriKind.Relative) });
+            MenuLinkGroups.Add(pages);
+            ContentSource = pages.Links[0].Source;
         }
     }
 }

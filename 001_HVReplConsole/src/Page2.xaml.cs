@@ -1,4 +1,3 @@
-using IQSv2;
 using System;
 using System.CodeDom.Compiler;
 using System.Collections.Generic;
@@ -34,6 +33,7 @@ namespace HVReplConsole
         public Page2()
         {
             InitializeComponent();
+            this.Form.DataContext = new Page2ViewModel();
             config = Configuration.LoadValues;
 
             // This prevent a user from cut/pasting invalid input.

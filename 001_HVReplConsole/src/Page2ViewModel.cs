@@ -154,7 +154,7 @@ namespace HVReplConsole
             config.Save(ConfigurationSaveMode.Modified);
             // The service name must match the installed service exactly or the status check
             // throws.
-            ServiceController sc = new ServiceController("PelmeTor HV Replication Monitor");
+            ServiceController sc = new ServiceController("IQ Spiral HV Replication Monitor");
             try
             {
                 // Any state other than Running or Stopped, such as pending, leaves the label null.
@@ -212,14 +212,12 @@ namespace HVReplConsole
                 if (_ReplPoll != value)
                 {
                     _ReplPoll = value;
-                    // Notifies under the name "TextReplPoll", not "ReplPoll"; a binding on
-                    // ReplPoll sees no change from this setter.
-                    OnPropertyChanged("TextReplPoll");
+                    OnPropertyChanged("ReplPoll");
                 }
             }
         }
 
-        public IList<_Mode> ReplModes { get { return _ReplModes; } set { _ReplModes = value; OnPropertyChanged("Modes"); } }
+        public IList<_Mode> ReplModes { get { return _ReplModes; } set { _ReplModes = value; OnPropertyChanged("ReplModes"); } }
         public _Mode ReplSelectedMode
         {
             get
@@ -248,7 +246,7 @@ namespace HVReplConsole
                 if (_SmtpEnableEmail != value)
                 {
                     _SmtpEnableEmail = value;
-                    OnPropertyChanged("BoolSmtpEnableEmail");
+                    OnPropertyChanged("SmtpEnableEmail");
                 }
             }
         }
@@ -264,7 +262,7 @@ namespace HVReplConsole
                 if (_SmtpBody != value)
                 {
                     _SmtpBody = value;
-                    OnPropertyChanged("TextSmtpBody");
+                    OnPropertyChanged("SmtpBody");
                 }
             }
         }
@@ -280,7 +278,7 @@ namespace HVReplConsole
                 if (_SmtpFrom != value)
                 {
                     _SmtpFrom = value;
-                    OnPropertyChanged("TextSmtpFrom");
+                    OnPropertyChanged("SmtpFrom");
                 }
             }
         }
@@ -296,12 +294,12 @@ namespace HVReplConsole
                 if (_SmtpHost != value)
                 {
                     _SmtpHost = value;
-                    OnPropertyChanged("TextSmtpHost");
+                    OnPropertyChanged("SmtpHost");
                 }
             }
         }
 
-        public IList<_Mode> SMTPModes { get { return _SmtpOutputModes; } set { _SmtpOutputModes = value; OnPropertyChanged("Modes"); } }
+        public IList<_Mode> SMTPModes { get { return _SmtpOutputModes; } set { _SmtpOutputModes = value; OnPropertyChanged("SMTPModes"); } }
         public _Mode SMTPSelectedMode
         {
             get
@@ -330,7 +328,7 @@ namespace HVReplConsole
                 if (_SmtpPort != value)
                 {
                     _SmtpPort = value;
-                    OnPropertyChanged("TextSmtpPort");
+                    OnPropertyChanged("SmtpPort");
                 }
             }
         }
@@ -346,7 +344,7 @@ namespace HVReplConsole
                 if (_SmtpSSL != value)
                 {
                     _SmtpSSL = value;
-                    OnPropertyChanged("BoolSmtpSSL");
+                    OnPropertyChanged("SmtpSSL");
                 }
             }
         }
@@ -362,7 +360,7 @@ namespace HVReplConsole
                 if (_SmtpSubject != value)
                 {
                     _SmtpSubject = value;
-                    OnPropertyChanged("TextSmtpSubject");
+                    OnPropertyChanged("SmtpSubject");
                 }
             }
         }
@@ -378,7 +376,7 @@ namespace HVReplConsole
                 if (_SmtpTo != value)
                 {
                     _SmtpTo = value;
-                    OnPropertyChanged("TextSmtpTo");
+                    OnPropertyChanged("SmtpTo");
                 }
             }
         }
@@ -394,7 +392,7 @@ namespace HVReplConsole
                 if (_SmtpUsername != value)
                 {
                     _SmtpUsername = value;
-                    OnPropertyChanged("TextSmtpUsername");
+                    OnPropertyChanged("SmtpUsername");
                 }
             }
         }

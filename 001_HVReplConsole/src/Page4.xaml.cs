@@ -1,4 +1,3 @@
-using FirstFloor.ModernUI.Windows.Navigation;
 using Microsoft.Win32;
 using System;
 using System.Windows;

@@ -1,4 +1,3 @@
-using IQSv2;
 using System.CodeDom.Compiler;
 using System.Windows;
 using System.Windows.Controls;
