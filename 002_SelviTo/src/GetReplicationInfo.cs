@@ -34,7 +34,7 @@ namespace SelviTo
 	                $ReplDisks = ''
 	                Foreach ($Disk in $Replica.ReplicatedDisks)
 		                {
-		                $ReplDisks = $ReplDisks + $Disk.Path + $NewLine
+		                $ReplDisks = $ReplDisks + $NewLine + $Disk.Path
 		                $NewLine = ""`r`n""
                         }
 	
@@ -50,7 +50,7 @@ namespace SelviTo
 	                $ReplHlthDetails = ''
                     Foreach($Line in $Replica.ReplicationHealthDetails)
                         {
-		                $ReplHlthDetails = $ReplHlthDetails + $Line + $Newline
+		                $ReplHlthDetails = $ReplHlthDetails + $Newline + $Line
 		                $NewLine = ""`r`n""
                         }
 	
