@@ -21,7 +21,9 @@ namespace HVReplMonitor.Tests
 
         public static string LicenseFile => System.IO.Path.Combine(Path, "iqshvreplmon.lic");
 
-        public static string TodaysLog => System.IO.Path.Combine(Path, "Logs", "Service-" + DateTime.Now.ToString("yyyyMMdd") + ".Log");
+        public static string Logs => System.IO.Path.Combine(Path, "Logs");
+
+        public static string TodaysLog => System.IO.Path.Combine(Logs, "Service-" + DateTime.Now.ToString("yyyyMMdd") + ".Log");
 
         /// <summary>
         /// Removes the config, the licence and the logs, as on a fresh install.
@@ -30,9 +32,9 @@ namespace HVReplMonitor.Tests
         {
             File.Delete(ConfigFile);
             File.Delete(LicenseFile);
-            if (Directory.Exists(System.IO.Path.Combine(Path, "Logs")))
+            if (Directory.Exists(Logs))
             {
-                Directory.Delete(System.IO.Path.Combine(Path, "Logs"), true);
+                Directory.Delete(Logs, true);
             }
         }
 
