@@ -21,9 +21,9 @@ namespace HVReplConsole
         {
             Title = "HV Replication Monitor Console";
             LinkGroup pages = new LinkGroup { DisplayName = "HV Replication Monitor" };
-            pages.Links.Add(new Link { DisplayName = "about", Source = new Uri("/Page1.xaml", UriKind.Relative) });
-            pages.Links.Add(new Link { DisplayName = "settings", Source = new Uri("/Page2.xaml", UriKind.Relative) });
-            pages.Links.Add(new Link { DisplayName = "license", Source = new Uri("/Page4.xaml", UriKind.Relative) });
+            pages.Links.Add(new Link { DisplayName = "about", Source = new Uri("/src/Page1.xaml", UriKind.Relative) });
+            pages.Links.Add(new Link { DisplayName = "settings", Source = new Uri("/src/Page2.xaml", UriKind.Relative) });
+            pages.Links.Add(new Link { DisplayName = "license", Source = new Uri("/src/Page4.xaml", UriKind.Relative) });
             MenuLinkGroups.Add(pages);
             ContentSource = pages.Links[0].Source;
         }

@@ -59,7 +59,7 @@ namespace FirstFloor.ModernUI.Windows.Controls
         public LinkGroupCollection MenuLinkGroups { get; } = new LinkGroupCollection();
 
         /// <summary>
-        /// Loads the page that the URI names, such as /Page1.xaml, and shows it.
+        /// Loads the page that the URI names, such as /src/Page1.xaml, and shows it.
         /// </summary>
         public Uri ContentSource
         {
