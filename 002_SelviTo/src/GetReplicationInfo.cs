@@ -106,6 +106,7 @@ namespace SelviTo
 
             if (ps.Streams.Error.Count >= 1)
             {
+                ps.Dispose();
                 throw new Exception();
             }
 

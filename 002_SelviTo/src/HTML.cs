@@ -12,7 +12,7 @@ namespace SelviTo
             _header = @"
                         <!DOCTYPE html PUBLIC ""-//W3C//DTD XHTML 1.0 Strict//EN""  ""http://www.w3.org/TR/xhtml1/DTD/xhtml1-strict.dtd"">
             			<html xmlns=""http://www.w3.org/1999/xhtml"">
-                        </head><title>
+                        <head><title>
                         Hyper-V Status Report
                         </title></head>
                         <body>

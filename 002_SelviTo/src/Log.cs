@@ -25,12 +25,14 @@ namespace SelviTo
             string _logName = DateTime.Now.ToString(_datePattern);
 
             //Stream the text to a file, appending
-            FileStream fs = new FileStream(_logNameDir + "\\" + _logNameBase + "-" + _logName + _logNameExt,
-                                           FileMode.Append);
-            StreamWriter m_streamWriter = new StreamWriter(fs);
-            m_streamWriter.WriteLine(timestamp + " " + entry);
-            m_streamWriter.Close();
-            fs.Close();
+            using (FileStream fs = new FileStream(_logNameDir + "\\" + _logNameBase + "-" + _logName + _logNameExt,
+                                                  FileMode.Append))
+            {
+                StreamWriter m_streamWriter = new StreamWriter(fs);
+                m_streamWriter.WriteLine(timestamp + " " + entry);
+                m_streamWriter.Close();
+                fs.Close();
+            }
         }
     }
 }

@@ -45,7 +45,15 @@ namespace SelviTo
                 mm.To.Add(to);
             }
 
-            smtp.Send(mm);
+            try
+            {
+                smtp.Send(mm);
+            }
+            finally
+            {
+                mm.Dispose();
+                smtp.Dispose();
+            }
         }
     }
 }

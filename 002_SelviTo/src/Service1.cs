@@ -688,7 +688,8 @@ namespace SelviTo
                     string _tempSmtpBody = _SmtpBody;
                     foreach (string _SmtpBodyToken in _SmtpBodyTokens)
                     {
-                        string o = ri.GetType().GetProperty(_SmtpBodyToken).GetValue(ri, null).ToString();
+                        // As in the table modes, an unknown token or a null value gives Unknown Token.
+                        string o = ri.GetType().GetProperty(_SmtpBodyToken)?.GetValue(ri, null)?.ToString() ?? "Unknown Token";
                         _tempSmtpBody = _tempSmtpBody.Replace("^" + _SmtpBodyToken + "^", o);
                     }
                     

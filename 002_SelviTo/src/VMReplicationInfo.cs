@@ -18,25 +18,32 @@ namespace SelviTo
 
         public VMReplicationInfo()
         {
-            runSpace = RunspaceFactory.CreateRunspace();
             ReplicationInfo = Update();
         }
 
         /// <summary>
-        /// Each call opens, then disposes the runspace, so a second call reuses a disposed
-        /// runspace.
+        /// Each call creates and opens its own runspace, then disposes it, even when the command
+        /// fails.
         /// </summary>
         public Collection<PSObject> Update()
         {
+            runSpace = RunspaceFactory.CreateRunspace();
             pipeline = runSpace.CreatePipeline();
             runSpace.Open();
             Command c = new Command("Get-VMReplication");
             pipeline.Commands.Add(c);
-            Collection<PSObject> result = pipeline.Invoke();
-            pipeline.Stop();
-            pipeline.Dispose();
-            runSpace.Close();
-            runSpace.Dispose();
+            Collection<PSObject> result;
+            try
+            {
+                result = pipeline.Invoke();
+            }
+            finally
+            {
+                pipeline.Stop();
+                pipeline.Dispose();
+                runSpace.Close();
+                runSpace.Dispose();
+            }
             return result;
         }
     }

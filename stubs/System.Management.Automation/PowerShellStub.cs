@@ -231,6 +231,8 @@ namespace System.Management.Automation.Runspaces
 
     public class Runspace : IDisposable
     {
+        private bool _opened;
+
         internal Runspace()
         {
         }
@@ -240,8 +242,16 @@ namespace System.Management.Automation.Runspaces
             return new Pipeline();
         }
 
+        /// <summary>
+        /// A runspace is opened once: opening it again, also after Close or Dispose, throws.
+        /// </summary>
         public void Open()
         {
+            if (_opened)
+            {
+                throw new InvalidOperationException("The runspace is not in the BeforeOpen state.");
+            }
+            _opened = true;
         }
 
         public void Close()

@@ -42,6 +42,16 @@ namespace HVReplMonitor.Tests
         }
 
         [Fact]
+        public void VMReplicationInfoCanBeUpdatedAgain()
+        {
+            Environment.SetEnvironmentVariable("HYPERV_REPLICATION_DATA", Path.Combine(Folder.Path, "Replication.json"));
+
+            var info = new VMReplicationInfo();
+            Assert.Equal(new object[] { "SQL01", "WEB02" }, info.ReplicationInfo.Select(r => r.Properties["VMName"].Value));
+            Assert.Equal(new object[] { "SQL01", "WEB02" }, info.Update().Select(r => r.Properties["VMName"].Value));
+        }
+
+        [Fact]
         public void UpdateThrowsWhenTheQueryReportsAnError()
         {
             Environment.SetEnvironmentVariable("HYPERV_REPLICATION_DATA", Path.Combine(Folder.Path, "missing.json"));

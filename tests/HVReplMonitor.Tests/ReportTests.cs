@@ -49,6 +49,18 @@ namespace HVReplMonitor.Tests
         }
 
         [Fact]
+        public void CsvTableQuotesFieldsWithCommasQuotesOrLineBreaks()
+        {
+            var table = new DataTable();
+            table.Columns.Add("VMName", typeof(string));
+            table.Columns.Add("ReplHlthDetails", typeof(string));
+            table.Rows.Add("WEB02, \"old\"", "Replication is not in progress.\r\nResynchronization is required.");
+
+            Assert.Equal("VMName,ReplHlthDetails\r\n\"WEB02, \"\"old\"\"\",\"Replication is not in progress.\r\nResynchronization is required.\"",
+                new CSV().MakeCSVTable(table));
+        }
+
+        [Fact]
         public void MailReachesTheSmtpServerWithEveryRecipient()
         {
             string mailbox = Path.Combine(Path.GetTempPath(), "mailbox-" + Guid.NewGuid().ToString("N"));
