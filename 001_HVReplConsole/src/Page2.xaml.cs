@@ -156,45 +156,59 @@ namespace HVReplConsole
             LastFocus.CaretIndex = pos;
         }
 
-        private void SendTestMail_Click(object sender, RoutedEventArgs e)
+        private async void SendTestMail_Click(object sender, RoutedEventArgs e)
         {
             SmtpClient client = new SmtpClient();
-            client.Port = Convert.ToInt32(TextSmtpPort.Text);
-            client.DeliveryMethod = SmtpDeliveryMethod.Network;
-            client.UseDefaultCredentials = false;
-            client.EnableSsl = Convert.ToBoolean(BoolSmtpSSL.IsChecked);
-            client.Host = TextSmtpHost.Text;
-            client.Credentials = new System.Net.NetworkCredential(TextSmtpUsername.Text, TextSmtpPassword.Password);
+            MailMessage mailMessage = null;
+            try
+            {
+                client.Port = Convert.ToInt32(TextSmtpPort.Text);
+                client.DeliveryMethod = SmtpDeliveryMethod.Network;
+                client.UseDefaultCredentials = false;
+                client.EnableSsl = Convert.ToBoolean(BoolSmtpSSL.IsChecked);
+                client.Host = TextSmtpHost.Text;
+                client.Credentials = new System.Net.NetworkCredential(TextSmtpUsername.Text, TextSmtpPassword.Password);
             
-            string subject = TextSmtpSubject.Text;
-            Regex rgx = new Regex(@"\^hostname\^", RegexOptions.IgnoreCase);
-            subject = rgx.Replace(subject, hostname);
+                string subject = TextSmtpSubject.Text;
+                Regex rgx = new Regex(@"\^hostname\^", RegexOptions.IgnoreCase);
+                subject = rgx.Replace(subject, hostname);
 
-            bool UseHTML;
-            if (EnumSmtpOutputMode.Text.Contains("HTML"))
-            {
-                UseHTML = true;
+                bool UseHTML;
+                if (EnumSmtpOutputMode.Text.Contains("HTML"))
+                {
+                    UseHTML = true;
+                }
+                else
+                {
+                    UseHTML = false;
+                }
+
+                mailMessage = new MailMessage()
+                {
+                    Body = TextSmtpBody.Text,
+                    From = new MailAddress(TextSmtpFrom.Text),
+                    IsBodyHtml = Convert.ToBoolean(UseHTML),
+                    Subject = subject,
+                };
+
+                string[] _tmp = TextSmtpTo.Text.Split(",".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
+                foreach (var item in _tmp)
+                {
+                    mailMessage.To.Add(item);
+                }
+
+                await client.SendMailAsync(mailMessage);
             }
-            else
+            catch (Exception ex)
             {
-                UseHTML = false;
+                // A bad setting or a refused send is shown, not lost.
+                MessageBox.Show(ex.Message, "Send Test Mail");
             }
-
-            MailMessage mailMessage = new MailMessage()
+            finally
             {
-                Body = TextSmtpBody.Text,
-                From = new MailAddress(TextSmtpFrom.Text),
-                IsBodyHtml = Convert.ToBoolean(UseHTML),
-                Subject = subject,
-            };
-
-            string[] _tmp = TextSmtpTo.Text.Split(",".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
-            foreach (var item in _tmp)
-            {
-                mailMessage.To.Add(item);
+                mailMessage?.Dispose();
+                client.Dispose();
             }
-
-            client.SendMailAsync(mailMessage);
         }
 
         private void ServiceToggle_Click(object sender, RoutedEventArgs e)
@@ -226,8 +240,9 @@ namespace HVReplConsole
                         break;
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                MessageBox.Show(ex.Message, toggleButtonLabel);
             }
             sc.Dispose();
         }

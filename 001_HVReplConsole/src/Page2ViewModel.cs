@@ -416,8 +416,7 @@ namespace HVReplConsole
 
                 if (columnName == "ReplPoll")
                 {
-                    // A non-numeric value passes the range check; only an empty value or an
-                    // in-range number is checked.
+                    // A value is required, and it must be a whole number of minutes.
                     result = string.IsNullOrEmpty(_ReplPoll) ? "Required value" : null;
                     if (Int32.TryParse(_ReplPoll, out converted))
                     {
@@ -426,6 +425,10 @@ namespace HVReplConsole
                         {
                             result = "Minutes: 1 to 1440";
                         }
+                    }
+                    else if (result == null)
+                    {
+                        result = "Minutes: 1 to 1440";
                     }
                 }
                 // SMTP
@@ -446,6 +449,10 @@ namespace HVReplConsole
                             {
                                 result = "Max 65535";
                             }
+                        }
+                        else if (result == null)
+                        {
+                            result = "Max 65535";
                         }
                     }
                     if (columnName == "SmtpFrom")

@@ -58,6 +58,8 @@ namespace HVReplMonitor.Tests
             Assert.Equal("Minutes: 1 to 1440", model["ReplPoll"]);
             model.ReplPoll = "1441";
             Assert.Equal("Minutes: 1 to 1440", model["ReplPoll"]);
+            model.ReplPoll = "ten";
+            Assert.Equal("Minutes: 1 to 1440", model["ReplPoll"]);
             model.ReplPoll = "1440";
             Assert.Null(model["ReplPoll"]);
         }
@@ -75,6 +77,8 @@ namespace HVReplMonitor.Tests
             Assert.Equal("Max 65535", model["SmtpPort"]);
             Assert.Equal("Invalid Email Address", model["SmtpFrom"]);
             Assert.Equal("Invalid Email Address", model["SmtpTo"]);
+            model.SmtpPort = "smtp";
+            Assert.Equal("Max 65535", model["SmtpPort"]);
 
             model.SmtpHost = "127.0.0.1";
             model.SmtpPort = "25";
