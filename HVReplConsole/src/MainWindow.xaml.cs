@@ -14,7 +14,7 @@ namespace HVReplConsole
     public class MainWindow : ModernWindow
     {
         /// <summary>
-        /// This field is not read by the shown code.
+        /// This field is not read anywhere.
         /// </summary>
         public string test = "hi";
         public MainWindow()

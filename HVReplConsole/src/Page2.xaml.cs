@@ -187,7 +187,7 @@ namespace HVReplConsole
                 {
                     Body = TextSmtpBody.Text,
                     From = new MailAddress(TextSmtpFrom.Text),
-                    IsBodyHtml = Convert.ToBoolean(UseHTML),
+                    IsBodyHtml = UseHTML,
                     Subject = subject,
                 };
 
@@ -264,8 +264,8 @@ namespace HVReplConsole
             string Directory = System.IO.Path.GetDirectoryName(Path);
             string Filename = System.IO.Path.GetFileNameWithoutExtension(Path);
             string Extension = System.IO.Path.GetExtension(Path);
-            string TimeSpamp = DateTime.Now.ToString(Pattern);
-            string Output = Directory + "\\" + Filename + "-" + TimeSpamp + Extension;
+            string TimeStamp = DateTime.Now.ToString(Pattern);
+            string Output = Directory + "\\" + Filename + "-" + TimeStamp + Extension;
 
             Process.Start("notepad.exe", Output);
         }
@@ -279,7 +279,7 @@ namespace HVReplConsole
             saveFileDialog1.FileName = "Service.config";
             if (saveFileDialog1.ShowDialog() == true)
             {
-                System.IO.File.Copy(Configuration.AssemblyDirectory + "\\Service.config", saveFileDialog1.FileName, true);
+                System.IO.File.Copy(Configuration.ConfigFilePath, saveFileDialog1.FileName, true);
             }
         }
 
@@ -291,7 +291,7 @@ namespace HVReplConsole
             importFileDialog1.FileName = "Service.config";
             if (importFileDialog1.ShowDialog() == true)
             {
-                System.IO.File.Copy(importFileDialog1.FileName, Configuration.AssemblyDirectory + "\\Service.config", true);
+                System.IO.File.Copy(importFileDialog1.FileName, Configuration.ConfigFilePath, true);
                 this.Form.DataContext = null;
                 this.Form.DataContext = new Page2ViewModel();
             }

@@ -28,8 +28,8 @@ namespace HVReplConsole
         string _SmtpSubject;
         IList<_Mode> _SmtpOutputModes;
 
-        _Mode selectedModeA;
-        _Mode selectedModeB;
+        _Mode selectedSmtpOutputMode;
+        _Mode selectedReplMode;
 
         string _SmtpTo;
         string _SmtpUsername;
@@ -222,13 +222,13 @@ namespace HVReplConsole
         {
             get
             {
-                return this.selectedModeB;
+                return this.selectedReplMode;
             }
             set
             {
-                if (this.selectedModeB != value)
+                if (this.selectedReplMode != value)
                 {
-                    this.selectedModeB = value;
+                    this.selectedReplMode = value;
                     OnPropertyChanged("ReplSelectedMode");
 
                 }
@@ -304,13 +304,13 @@ namespace HVReplConsole
         {
             get
             {
-                return this.selectedModeA;
+                return this.selectedSmtpOutputMode;
             }
             set
             {
-                if (this.selectedModeA != value)
+                if (this.selectedSmtpOutputMode != value)
                 {
-                    this.selectedModeA = value;
+                    this.selectedSmtpOutputMode = value;
                     OnPropertyChanged("SMTPSelectedMode");
 
                 }
