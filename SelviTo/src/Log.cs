@@ -22,10 +22,10 @@ namespace SelviTo
         public void Write(string entry)
         {
             DateTime timestamp = DateTime.Now;
-            string _logName = DateTime.Now.ToString(_datePattern);
+            string logDate = DateTime.Now.ToString(_datePattern);
 
             //Stream the text to a file, appending
-            using (FileStream fs = new FileStream(_logNameDir + "\\" + _logNameBase + "-" + _logName + _logNameExt,
+            using (FileStream fs = new FileStream(_logNameDir + "\\" + _logNameBase + "-" + logDate + _logNameExt,
                                                   FileMode.Append))
             {
                 StreamWriter m_streamWriter = new StreamWriter(fs);

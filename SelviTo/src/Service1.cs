@@ -178,17 +178,17 @@ namespace SelviTo
             ManagementScope _machineScope = new ManagementScope(@"\\.\root\cimv2");
             _machineScope.Connect();
             ManagementObjectSearcher oMachineObject = new ManagementObjectSearcher(_machineScope, new ObjectQuery("SELECT * FROM Win32_ComputerSystem"));
-            int osType = 0;
+            int domainRole = 0;
             bool hyperVisorPresent = false;
             foreach (ManagementObject m in oMachineObject.Get())
             {
                 // DomainRole 0 and 1 are workstation roles and 2 to 5 are server roles, so
                 // anything below 2 is rejected.
-                osType = Convert.ToInt32(m.Properties["DomainRole"].Value);
+                domainRole = Convert.ToInt32(m.Properties["DomainRole"].Value);
                 hyperVisorPresent = Convert.ToBoolean(m.Properties["HypervisorPresent"].Value);
             }
 
-            if (osType < 2)
+            if (domainRole < 2)
             {
                 _svcLog.Write("Operating System is not a SERVER operating system.  Service Stopping...");
                 // Throwing from OnStart makes the service fail to start, so the reason is written
@@ -792,7 +792,7 @@ namespace SelviTo
 
                     }
                     
-                    string csvTemp = "";
+                    string mailBody = "";
                     _svcLog.Write("Replication state change detected, sending email...");
                     // The body is the HTML or CSV table in table modes, otherwise the joined
                     // per-VM lines; _SmtpHTML tells SendMail how to treat it.
@@ -800,18 +800,18 @@ namespace SelviTo
                     {
                         if (_SmtpHTML)
                         {
-                            csvTemp = _makeHTML.MakeHtmlTable(_dtReplData);
+                            mailBody = _makeHTML.MakeHtmlTable(_dtReplData);
                         }
                         else
                         {
-                            csvTemp = _makeCSV.MakeCSVTable(_dtReplData);
+                            mailBody = _makeCSV.MakeCSVTable(_dtReplData);
                         }
                     }
                     else {
-                        csvTemp = sb.ToString();
+                        mailBody = sb.ToString();
                     }
 
-                    _svcMail.SendMail(csvTemp, MailSubject, _SmtpHTML);
+                    _svcMail.SendMail(mailBody, MailSubject, _SmtpHTML);
                 }
                 else
                 {
